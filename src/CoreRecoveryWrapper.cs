@@ -453,8 +453,7 @@ namespace FIRCoreWrapper
                     //system booted from external disk,find the image partition on 
                     Utils.Log.Info("PreRestore: The source drive is: " + rPar.csSourceDrive);
                     // External boot search order: <source>\Sources\OEM, then <source>\Image, then
-                    // the HDD's Image volume. findimagedir is set only on the Sources\OEM branches
-                    // and by the HDD fallback.
+                    // the HDD's Image volume.
                     var tmpSourceDrive = rPar.csSourceDrive + @"Sources\OEM";
 
                     Utils.Log.Info("PreRestore: Searching directory for factory image: " + tmpSourceDrive);
@@ -495,6 +494,7 @@ namespace FIRCoreWrapper
                                 {
                                     rPar.csImageDir = tmpSourceDrive;
                                     rPar.csImageFile = rPar.csImageDir + @"\install.wim";
+                                    findimagedir = true;
                                     Utils.Log.Info("PreRestore: Found factory image at: " + rPar.csImageFile);
                                 }
                                 else
@@ -504,6 +504,7 @@ namespace FIRCoreWrapper
                                     {
                                         rPar.csImageDir = tmpSourceDrive;
                                         rPar.csImageFile = rPar.csImageDir + @"\install.swm";
+                                        findimagedir = true;
                                         rPar.iTotalParts = GetImageTotalParts(rPar.csImageFile);
                                         if (rPar.iTotalParts > 1)
                                         {
@@ -760,15 +761,16 @@ namespace FIRCoreWrapper
                             csDiskPartScript += "\nsel vol " + volumelist[i].Driverletter + "\ndelete volume override";
                     }
 
-                    // These lines start with no newline, so the first command is joined onto the
-                    // last "delete volume override" line. The size values after "shrink minimum="
-                    // and "size=" are empty as written.
-                    csDiskPartScript += "create partition msr size=16\n";
+                    // The OS partition leaves room for the WinRE partition and for the Image
+                    // partition that receives the files of the image directory.
+                    ulong winreSizeMB = RECOMMANDED_WINRE_PARTITION_SIZE / 1024 / 1024;
+                    ulong imageSizeMB = (ulong)(new DirectoryInfo(rPar.csImageDir).GetFiles().Sum(f => f.Length) + 1048575) / 1024 / 1024;
+                    csDiskPartScript += "\ncreate partition msr size=16\n";
                     csDiskPartScript += "create partition primary\n";
-                    csDiskPartScript += "shrink minimum=\n";
+                    csDiskPartScript += "shrink minimum=" + (winreSizeMB + imageSizeMB) + "\n";
                     csDiskPartScript += "format quick fs=ntfs label=\"OS\"\n";
                     csDiskPartScript += "assign letter=\"W\"\n";
-                    csDiskPartScript += "create partition primary size= id=de94bba4-06d1-4d40-a16a-bfd50179d6ac\n";
+                    csDiskPartScript += "create partition primary size=" + winreSizeMB + " id=de94bba4-06d1-4d40-a16a-bfd50179d6ac\n";
                     csDiskPartScript += "format quick fs=ntfs label=\"WINRETOOLS\"\n";
                     csDiskPartScript += "assign letter=\"T\"\n";
                     csDiskPartScript += "gpt attributes=0x8000000000000001\n";
@@ -885,9 +887,9 @@ namespace FIRCoreWrapper
                 //----------------------------
                 // Apply image file
                 mainCallback(MessageTag.Overall, 55);
-                // The OS apply gets the image directory rather than the image file, together with
-                // the part count that PreRestore read.
-                if (!bBMR_OsContent(rPar.csImageDir, rPar.iTotalParts, subCallback))
+                // The OS apply gets the image file, together with the part count that PreRestore
+                // read.
+                if (!bBMR_OsContent(rPar.csImageFile, rPar.iTotalParts, subCallback))
                 {
                     Utils.Log.Error("RestoreImage: Failed to apply the factory image to the HDD.");
                     errorMsgTag = MessageTag.ImageRestoreFailed;

@@ -35,7 +35,7 @@ namespace FIRCoreWrapper
         public int iTotalParts;
         public string csImageDrive;
         public string csWinreSourceFile;
-        public string csTorritixSupportPartition; 
+        public string csDellSupportPartition;
         public bool bOsPartition;       
     }
 
