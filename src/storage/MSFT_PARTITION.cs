@@ -9,7 +9,6 @@ namespace Microsoft.WMI.Storage
     public class MSFT_PARTITION
     {
         internal const string Scope = @"root\Microsoft\Windows\Storage";
-        public uint DiskNumber;
         public uint PartitionNumber;
         public ulong Offset;
         public ulong Size;
@@ -30,7 +29,6 @@ namespace Microsoft.WMI.Storage
             {
                 partitions.Add(new MSFT_PARTITION
                 {
-                    DiskNumber = (uint)partition["DiskNumber"],
                     PartitionNumber = (uint)partition["PartitionNumber"],
                     Offset = (ulong)partition["Offset"],
                     Size = (ulong)partition["Size"],
