@@ -14,12 +14,15 @@ namespace utilities
         }
 
         /// <summary>
-        /// Add every lettered volume to the list
+        /// Add every lettered volume of the fixed disks to the list; removable, SD and USB volumes
+        /// are left out, as GetDeletePartitionScript does, so the boot media survives
         /// </summary>
         public static void listAllVolumes(ref List<VolumeInfo> volumes)
         {
             foreach (var volume in Drive_Utilities.findAllVolumes())
             {
+                if (Drive_Utilities.IsRemovableDriver(volume) || Drive_Utilities.IsSDDriver(volume) || Drive_Utilities.IsUSBDriver(volume))
+                    continue;
                 volumes.Add(new VolumeInfo { Driverletter = volume.logicalDrive.Substring(0, 1), Label = volume.volumeName });
             }
         }
