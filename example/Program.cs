@@ -43,7 +43,7 @@ namespace Example
         {
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, "machine.txt"),
-                "# Sample stand-in machine (format: ../shared/DESIGN.md)\n" +
+                "# Sample stand-in machine (format: README)\n" +
                 "computer Manufacturer=\"Dell Inc.\"\n" +
                 "disk Index=0 Size=256060514304 InterfaceType=SCSI MediaType=\"Fixed hard disk media\" PNPDeviceID=SCSI\\DISK0\n" +
                 "partition Disk=0 Number=1 Offset=1048576 Size=104857600 GptType={c12a7328-f81f-11d2-ba4b-00a0c93ec93b} Letter=S Label=ESP\n" +

@@ -1,4 +1,4 @@
-// STAND-IN for Windows PE's diskpart.exe (see README and ../shared/DESIGN.md).
+// STAND-IN for Windows PE's diskpart.exe (see README).
 // "diskpart.exe /s script" carries out the script's lines on machine.txt in the current folder and
 // stops at the first line it cannot carry out, with exit code 1. File content is never touched.
 using System;

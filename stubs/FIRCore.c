@@ -1,6 +1,6 @@
 /*
  * STAND-IN for FIRCore.dll, the product's native core (disk formatting, WIM apply, BCD), which
- * cannot be had here (see README and ../shared/DESIGN.md). Built as libFIRCore.so beside the
+ * cannot be had here (see README). Built as libFIRCore.so beside the
  * assemblies. Only the exports that CoreRecoveryWrapper calls: strings arrive as UTF-16, bool is a
  * 4-byte int, progress callbacks are void (*)(int). The answers come from machine.txt in the current
  * folder and from the files given; the disk and image calls check that what they get exists, report

@@ -1,4 +1,4 @@
-// STAND-IN: the stand-in machine of the stand-in host (see README and ../shared/DESIGN.md).
+// STAND-IN: the stand-in machine of the stand-in host (see README).
 // Reads and writes machine.txt in the current folder: one object a line, "kind Key=Value ...",
 // values with spaces in double quotes, '#' starting a comment line. Both the WMI stand-in and
 // diskpart.exe compile this file.

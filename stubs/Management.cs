@@ -1,5 +1,5 @@
-// STAND-IN for System.Management (WMI), which Mono leaves unimplemented (see README and
-// ../shared/DESIGN.md). Only the types and members that src/ calls. Every query is answered from
+// STAND-IN for System.Management (WMI), which Mono leaves unimplemented (see
+// README). Only the types and members that src/ calls. Every query is answered from
 // machine.txt in the current folder as it is at that moment: Win32_DiskDrive, Win32_DiskPartition,
 // Win32_LogicalDisk and their two associations, MSFT_Disk, MSFT_Partition, and the BCD methods
 // BcdStore.OpenStore, BcdStore.EnumerateObjects and BcdObject.GetElement over the "bcd" lines.

@@ -1,6 +1,6 @@
 /*
  * STAND-IN for kernel32.dll's profile calls, GetPrivateProfileInt and WritePrivateProfileString
- * (see README and ../shared/DESIGN.md): real INI reading and writing, section and key names in any
+ * (see README): real INI reading and writing, section and key names in any
  * case; the write creates a missing file, section or key. Built as libkernel32.so; the library's
  * FIRCoreWrapper.dll.config maps kernel32.dll to it under Mono. Strings arrive as UTF-8.
  */

@@ -10,7 +10,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Lays out stand-in machines (format: ../shared/DESIGN.md) and runs the library on them.
+    /// Lays out stand-in machines (format: README) and runs the library on them.
     /// </summary>
     internal static class Machines
     {
