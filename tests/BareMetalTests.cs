@@ -49,6 +49,8 @@ namespace Tests
 
             Assert.True(Machines.PrepareAndRestore(ref tag));
             Assert.Contains("Disk=1", Machines.Line("Letter=X"));
+            Assert.Contains("Disk=0", Machines.Line("Letter=P"));
+            Assert.Contains("Label=DELLSUPPORT", Machines.Line("Letter=P"));
             Assert.Contains("Disk=0", Machines.Line("GptType=" + Machines.Msr));
             Assert.Contains("Disk=0", Machines.Line("Letter=W"));
             Assert.Contains("Label=OS", Machines.Line("Letter=W"));
