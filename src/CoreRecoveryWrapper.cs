@@ -27,8 +27,8 @@ namespace FIRCoreWrapper
         private RecoveryPar rPar;
         /// <summary>
         /// True when the WinRE partition was found by its recovery\windowsre directory rather than
-        /// by the WINRETOOLS label. RestoreImage then writes the label with label.exe. PreRestore
-        /// never clears this flag.
+        /// by the WINRETOOLS label. RestoreImage then writes the label with label.exe. Each
+        /// PreRestore clears this flag first.
         /// </summary>
         private bool needtoSetVolumeForWinRePartition;
 //***************************************************************************
@@ -55,7 +55,7 @@ namespace FIRCoreWrapper
         /// <summary>
         /// BCD element id of the boot manager display order list, read in ExistEntryForBOOTMGR.
         /// </summary>
-        private const uint BcdBootMgrDisplayOrderElement = 0x23000003;
+        private const uint BcdBootMgrDisplayOrderElement = 0x24000001;
         // Wrapper methods for the imported functions
 
         [DllImport("FIRCore.dll", EntryPoint = "InitFIRLog", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Auto)]
@@ -175,9 +175,11 @@ namespace FIRCoreWrapper
                 return false;
             }
 
-            // Cleared before any check, so that a failed re-run cannot leave stale readiness
-            // behind.
+            // Cleared before any check, so that a re-run cannot leave stale readiness, part
+            // count, WinRE source or partitions behind.
             isReady = false;
+            needtoSetVolumeForWinRePartition = false;
+            rPar = new RecoveryPar();
 
             rPar.bBMR = false;
             rPar.csSourceDrive = string.Empty;
@@ -246,12 +248,12 @@ namespace FIRCoreWrapper
             {
                 // GetSystemDisk takes a "\\?\X:" device path built from the first two characters
                 // ("X:") of the letter. When there is no OS partition, the boot source volume's
-                // disk is used instead.
+                // disk is used instead, and with no boot source volume the disk is unresolved (-1).
                 rPar.iSysDisk = GetSystemDisk("\\\\?\\" + rPar.csOsPartition.Substring(0, 2));
             }
             else
             {
-                rPar.iSysDisk = GetSystemDisk("\\\\?\\" + rPar.csSourceDrive.Substring(0, 2));
+                rPar.iSysDisk = rPar.csSourceDrive.Length < 2 ? -1 : GetSystemDisk("\\\\?\\" + rPar.csSourceDrive.Substring(0, 2));
                 //we need to get a available letter for os partition 
                 var newLetter = Utilities.Instance.GetFreeLetter();
                 if (string.IsNullOrEmpty(newLetter))

@@ -84,6 +84,7 @@ namespace FIRCoreWrapper
             {
                 utilities.Utils.Log.Error(ex.Message);
             }
+            p.Dispose();
 
             return iExitCode;
         }
@@ -139,19 +140,24 @@ namespace FIRCoreWrapper
             {
                 output = System.IO.File.AppendText(des);
             }
-            output.WriteLine("----------------" + DateTime.Now + "------------");
-            using (StreamReader loggingFile = System.IO.File.OpenText(source))
+            try
             {
-                string Line = "";
-                while ((Line = loggingFile.ReadLine()) != null)
+                output.WriteLine("----------------" + DateTime.Now + "------------");
+                using (StreamReader loggingFile = System.IO.File.OpenText(source))
                 {
-                    output.WriteLine(Line);
+                    string Line = "";
+                    while ((Line = loggingFile.ReadLine()) != null)
+                    {
+                        output.WriteLine(Line);
+                    }
                 }
+                output.WriteLine("----------------" + DateTime.Now + "------------");
             }
-            output.WriteLine("----------------" + DateTime.Now + "------------");
-            // The writer is only closed on the normal path. An exception while reading the source
-            // leaves it open.
-            if (output != null) output.Close();
+            finally
+            {
+                // The writer is closed on every path, also when reading the source throws.
+                if (output != null) output.Close();
+            }
         }
 
         /// <summary>
@@ -290,7 +296,10 @@ namespace FIRCoreWrapper
             }
             catch (Exception)
             {
-                // subKey is closed only when an exception occurs. On success it is left open.
+            }
+            finally
+            {
+                // subKey is closed whether the read succeeded or threw.
                 if (subKey != null)
                 {
                     subKey.Close();

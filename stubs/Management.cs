@@ -86,8 +86,8 @@ namespace System.Management
                     string id = Regex.Match(path, "Id=\"([^\"]*)\"").Groups[1].Value;
                     var bcd = machine.OfKind("bcd").FirstOrDefault(b => string.Equals(b.Get("Id"), id, StringComparison.OrdinalIgnoreCase));
                     args[1] = null;
-                    // 0x23000003 is the display order, the one element the machine file holds.
-                    if (bcd == null || Convert.ToUInt32(args[0]) != 0x23000003 || bcd.Get("DisplayOrder") == null)
+                    // 0x24000001 is the display order, the one element the machine file holds.
+                    if (bcd == null || Convert.ToUInt32(args[0]) != 0x24000001 || bcd.Get("DisplayOrder") == null)
                         return false;
                     args[1] = new ManagementObject("BcdObjectListElement", "Ids", bcd.Get("DisplayOrder").Split(','));
                     return true;

@@ -53,6 +53,7 @@ namespace Tests
         [InlineData("other manufacturer")]
         [InlineData("no image")]
         [InlineData("image of no image")]
+        [InlineData("no OS and no WINRETOOLS volume")]
         public void PrepareFails(string fault)
         {
             Machines.Sample();
@@ -62,6 +63,8 @@ namespace Tests
                 File.Delete(@"E:\Image\install.wim");
             if (fault == "image of no image")
                 Example.Program.WriteWim(@"E:\Image\install.wim", 0, 1, "10.0.19045.1");
+            if (fault == "no OS and no WINRETOOLS volume")
+                File.WriteAllText("machine.txt", File.ReadAllText("machine.txt").Replace(" Letter=C Label=OS", "").Replace(" Letter=T Label=WINRETOOLS", ""));
             var tag = MessageTag.EmptyMessage;
 
             bool prepared = fault == "no callback" ? CoreRecoveryWrapper.Instance.PreRestore(null, ref tag) : Machines.Prepare(ref tag);
