@@ -1337,8 +1337,8 @@ namespace FIRCoreWrapper
                 {
                     //if we found winre partition via default directory.this meas winre partition don't have label.we need to create label for it.
                     csImageXArgs = rPar.csWinrePartition.Substring(0, 2) + " WINRETOOLS";
-                    int iApplySuccess = Utilities.Instance.RunCommand(rPar.csOsPartition + @"Windows\System32\label.exe", csImageXArgs);
-                    Utils.Log.Info("RestoreImage: Set label for WinRE Partition to WINRETOOLS, return=" + iApplySuccess);
+                    int iLabelSuccess = Utilities.Instance.RunCommand(rPar.csOsPartition + @"Windows\System32\label.exe", csImageXArgs);
+                    Utils.Log.Info("RestoreImage: Set label for WinRE Partition to WINRETOOLS, return=" + iLabelSuccess);
                 }
                 mainCallback(MessageTag.Overall, 60);
                 subCallback(20);
@@ -1580,8 +1580,8 @@ namespace FIRCoreWrapper
             {
                 using (var process = new Process())
                 {
-                    string csWinrePartition = $"Dism /apply-image /imagefile:" + rPar.csImageDir + "\\EFI.wim /index:1 /ApplyDir:" + rPar.csEspPartition;
-                    Utils.Log.Info("ReApplyESPImage: Dism Command: " + csWinrePartition);
+                    string csDismCommand = "Dism /apply-image /imagefile:" + rPar.csImageDir + "\\EFI.wim /index:1 /ApplyDir:" + rPar.csEspPartition;
+                    Utils.Log.Info("ReApplyESPImage: Dism Command: " + csDismCommand);
                     ProcessStartInfo start = new ProcessStartInfo()
                     {
                         WindowStyle = ProcessWindowStyle.Hidden,
@@ -1589,7 +1589,7 @@ namespace FIRCoreWrapper
                         WorkingDirectory = Environment.SystemDirectory,
                         FileName = Path.Combine(Environment.SystemDirectory, "cmd.exe"),
                         Verb = "runas",
-                        Arguments = "/C " + csWinrePartition
+                        Arguments = "/C " + csDismCommand
                     };
                     process.StartInfo = start;
                     process.Start();

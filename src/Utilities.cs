@@ -173,13 +173,13 @@ namespace FIRCoreWrapper
                    new ManagementObjectSearcher("SELECT VolumeName,Caption " +
                    "FROM Win32_LogicalDisk WHERE " +
                    "VolumeName = \"" + (name ?? string.Empty).Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"");
-            ManagementObjectCollection diskss = searcher.Get();
+            ManagementObjectCollection disks = searcher.Get();
             string res = string.Empty;
-            foreach (ManagementObject i in diskss)
+            foreach (ManagementObject disk in disks)
             {
                 // Caption is the drive name without a backslash, e.g. "E:", and only the first
                 // match is used.
-                res = (String)i["Caption"];
+                res = (String)disk["Caption"];
                 break;
             }
             // A trailing backslash is added only on a match, giving "E:\". No match returns an
@@ -203,10 +203,10 @@ namespace FIRCoreWrapper
                        new ManagementObjectSearcher("SELECT DeviceID FROM Win32_LogicalDisk");
                 ManagementObjectCollection disks = searcher.Get();
                 System.Collections.Generic.List<string> exsitedLetters = new System.Collections.Generic.List<string>();
-                foreach (ManagementObject i in disks)
+                foreach (ManagementObject disk in disks)
                 {
-                    exsitedLetters.Add(i["DeviceID"].ToString().Substring(0, 1));
-                    utilities.Utils.Log.Info("Find Letter: " + i["DeviceID"].ToString());
+                    exsitedLetters.Add(disk["DeviceID"].ToString().Substring(0, 1));
+                    utilities.Utils.Log.Info("Find Letter: " + disk["DeviceID"].ToString());
                 }
                 // Scans C through Y. The bound is exclusive, so Z is never offered, and A and B
                 // are never considered.
@@ -261,10 +261,10 @@ namespace FIRCoreWrapper
           "SELECT * FROM Win32_DiskDrive where Index = " + diskIndex);
             ManagementObjectCollection disks = searcher.Get();
             UInt32 res = 0;
-            foreach (ManagementObject i in disks)
+            foreach (ManagementObject disk in disks)
             {
                 // Only the first matching drive is read, and Index is unique per disk.
-                res = (UInt32)i["Partitions"];
+                res = (UInt32)disk["Partitions"];
                 break;
             }
             return res;
@@ -326,11 +326,11 @@ namespace FIRCoreWrapper
                 driveLetter = driveLetter.TrimEnd(new char[] { '\\' });
 
                 // Find which physical disk the drive partition is on
-                foreach (ManagementObject oDevicePartition in new ManagementObjectSearcher("select DeviceID, MediaType,InterfaceType from Win32_DiskDrive").Get())
+                foreach (ManagementObject oDiskDrive in new ManagementObjectSearcher("select DeviceID, MediaType,InterfaceType from Win32_DiskDrive").Get())
                 {
 
                     // Find which partition the drive partition is on
-                    foreach (ManagementObject oDiskPartition in new ManagementObjectSearcher(string.Format("associators of {{Win32_DiskDrive.DeviceID='{0}'}} where AssocClass = Win32_DiskDriveToDiskPartition", oDevicePartition["DeviceID"])).Get())
+                    foreach (ManagementObject oDiskPartition in new ManagementObjectSearcher(string.Format("associators of {{Win32_DiskDrive.DeviceID='{0}'}} where AssocClass = Win32_DiskDriveToDiskPartition", oDiskDrive["DeviceID"])).Get())
                     {
                         if (oDiskPartition != null)
                         {
@@ -345,7 +345,7 @@ namespace FIRCoreWrapper
                                     if (driveLetter.ToLowerInvariant().Equals(oDrivePartition["DeviceID"].ToString().ToLowerInvariant()))
                                     {
                                         // This is the physical disk that has the driveLetter
-                                        if (oDevicePartition["MediaType"].ToString().ToLowerInvariant().Contains("external") || oDevicePartition["InterfaceType"].ToString().ToLowerInvariant().Contains("usb"))
+                                        if (oDiskDrive["MediaType"].ToString().ToLowerInvariant().Contains("external") || oDiskDrive["InterfaceType"].ToString().ToLowerInvariant().Contains("usb"))
                                         {
                                             ret = true;
                                             // The break leaves only the innermost loop, and the
