@@ -692,7 +692,7 @@ namespace FIRCoreWrapper
                 var volumes = Drive_Utilities.findAllVolumes();
                 foreach (var volume in volumes)
                 {
-                    if (Drive_Utilities.IsRemovableDriver(volume) || Drive_Utilities.IsSDDriver(volume) || Drive_Utilities.IsUSBDriver(volume))
+                    if (Drive_Utilities.IsRemovableDrive(volume) || Drive_Utilities.IsSDDrive(volume) || Drive_Utilities.IsUSBDrive(volume))
                         continue;
                     // Unlabelled fixed volumes are deleted as well. Label matching uses ToUpper,
                     // so it ignores case.
@@ -760,7 +760,7 @@ namespace FIRCoreWrapper
                     for (int i = 0; i < volumelist.Count; i++)
                     {
                         if (!volumelist[i].Label.ToUpper().Equals("DELLSUPPORT"))
-                            csDiskPartScript += "\nsel vol " + volumelist[i].Driverletter + "\ndelete volume override";
+                            csDiskPartScript += "\nsel vol " + volumelist[i].DriveLetter + "\ndelete volume override";
                     }
 
                     // The OS partition leaves room for the WinRE partition and for the Image

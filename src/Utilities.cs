@@ -239,9 +239,9 @@ namespace FIRCoreWrapper
             {
                 // Returns the first volume, in list order, that holds the folder. For letter E and
                 // folder "Recovery" it checks "E:\Recovery".
-                if (System.IO.Directory.Exists(vols[i].Driverletter + @":\" + directory))
+                if (System.IO.Directory.Exists(vols[i].DriveLetter + @":\" + directory))
                 {
-                    return vols[i].Driverletter + @":\";
+                    return vols[i].DriveLetter + @":\";
                 }
             }
             return string.Empty;

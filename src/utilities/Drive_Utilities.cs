@@ -49,17 +49,17 @@ namespace utilities
             return volumes;
         }
 
-        public static bool IsRemovableDriver(Volume volume)
+        public static bool IsRemovableDrive(Volume volume)
         {
             return volume.driveType == 2;
         }
 
-        public static bool IsUSBDriver(Volume volume)
+        public static bool IsUSBDrive(Volume volume)
         {
             return volume.interfaceType.Equals("USB", StringComparison.OrdinalIgnoreCase);
         }
 
-        public static bool IsSDDriver(Volume volume)
+        public static bool IsSDDrive(Volume volume)
         {
             return volume.pnpDeviceID.StartsWith(@"SD\", StringComparison.OrdinalIgnoreCase);
         }

@@ -9,7 +9,7 @@ namespace utilities
             /// <summary>
             /// Letter without the colon.
             /// </summary>
-            public string Driverletter;
+            public string DriveLetter;
             public string Label;
         }
 
@@ -21,9 +21,9 @@ namespace utilities
         {
             foreach (var volume in Drive_Utilities.findAllVolumes())
             {
-                if (Drive_Utilities.IsRemovableDriver(volume) || Drive_Utilities.IsSDDriver(volume) || Drive_Utilities.IsUSBDriver(volume))
+                if (Drive_Utilities.IsRemovableDrive(volume) || Drive_Utilities.IsSDDrive(volume) || Drive_Utilities.IsUSBDrive(volume))
                     continue;
-                volumes.Add(new VolumeInfo { Driverletter = volume.logicalDrive.Substring(0, 1), Label = volume.volumeName });
+                volumes.Add(new VolumeInfo { DriveLetter = volume.logicalDrive.Substring(0, 1), Label = volume.volumeName });
             }
         }
     }
