@@ -51,7 +51,7 @@ namespace FIRCoreWrapper
         /// Target WinRE partition size in bytes: 1038090240 = 990 * 1024 * 1024, so 990 MiB. It is
         /// compared against the unallocated space left after an NTFS partition.
         /// </summary>
-        private readonly ulong RECOMMANDED_WINRE_PARTITION_SIZE = 1038090240;
+        private readonly ulong RECOMMENDED_WINRE_PARTITION_SIZE = 1038090240;
         /// <summary>
         /// BCD element id of the boot manager display order list, read in ExistEntryForBOOTMGR.
         /// </summary>
@@ -765,7 +765,7 @@ namespace FIRCoreWrapper
 
                     // The OS partition leaves room for the WinRE partition and for the Image
                     // partition that receives the files of the image directory.
-                    ulong winreSizeMB = RECOMMANDED_WINRE_PARTITION_SIZE / 1024 / 1024;
+                    ulong winreSizeMB = RECOMMENDED_WINRE_PARTITION_SIZE / 1024 / 1024;
                     ulong imageSizeMB = (ulong)(new DirectoryInfo(rPar.csImageDir).GetFiles().Sum(f => f.Length) + 1048575) / 1024 / 1024;
                     csDiskPartScript += "\ncreate partition msr size=16\n";
                     csDiskPartScript += "create partition primary\n";
@@ -1224,7 +1224,7 @@ namespace FIRCoreWrapper
                                         unallocated_space_after_ospartition = unallocatedSize;
                                         ospartitionnumber = (int)partition.PartitionNumber;
                                     }
-                                    if (unallocatedSize > RECOMMANDED_WINRE_PARTITION_SIZE)
+                                    if (unallocatedSize > RECOMMENDED_WINRE_PARTITION_SIZE)
                                     {
                                         unallocated_space_after_ospartition = unallocatedSize;//select the partition after the unallocated space
                                         break;  
@@ -1237,12 +1237,12 @@ namespace FIRCoreWrapper
                             // When the free space after the OS partition is too small, the OS
                             // partition is shrunk by the shortfall. For example, 400 MiB free
                             // gives a shrink of 590 MiB, for a 990 MiB total.
-                            if (unallocated_space_after_ospartition < RECOMMANDED_WINRE_PARTITION_SIZE)
+                            if (unallocated_space_after_ospartition < RECOMMENDED_WINRE_PARTITION_SIZE)
                             {
                                 //jus has uncllocated space after ospartition and this space is less than recommanded size,try to shrink it from other ntfs partition.
-                                if (PartitionUtils.ShrinkPartition(rPar.iSysDisk, ospartitionnumber, RECOMMANDED_WINRE_PARTITION_SIZE - unallocated_space_after_ospartition.Value))
+                                if (PartitionUtils.ShrinkPartition(rPar.iSysDisk, ospartitionnumber, RECOMMENDED_WINRE_PARTITION_SIZE - unallocated_space_after_ospartition.Value))
                                 {
-                                    unallocated_space_after_ospartition = RECOMMANDED_WINRE_PARTITION_SIZE;
+                                    unallocated_space_after_ospartition = RECOMMENDED_WINRE_PARTITION_SIZE;
                                     canshrinkdrive = true;
                                 }
                             }
@@ -1251,10 +1251,10 @@ namespace FIRCoreWrapper
                                 // Example: 2 GiB free leaves about 1058 MiB over the 990 MiB
                                 // target, which is more than the 100 MiB reserve. So the 1058 MiB
                                 // is taken first and 990 MiB is left for WinRE.
-                                if (unallocated_space_after_ospartition.Value - RECOMMANDED_WINRE_PARTITION_SIZE > RESERVED_PARTITION_SIZE)
+                                if (unallocated_space_after_ospartition.Value - RECOMMENDED_WINRE_PARTITION_SIZE > RESERVED_PARTITION_SIZE)
                                 {
-                                    shrinkpartitionmorespace = unallocated_space_after_ospartition.Value - RECOMMANDED_WINRE_PARTITION_SIZE;
-                                    unallocated_space_after_ospartition = RECOMMANDED_WINRE_PARTITION_SIZE;
+                                    shrinkpartitionmorespace = unallocated_space_after_ospartition.Value - RECOMMENDED_WINRE_PARTITION_SIZE;
+                                    unallocated_space_after_ospartition = RECOMMENDED_WINRE_PARTITION_SIZE;
                                 }
                                 canshrinkdrive = true;
                             }

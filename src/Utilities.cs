@@ -202,17 +202,17 @@ namespace FIRCoreWrapper
                 ManagementObjectSearcher searcher =
                        new ManagementObjectSearcher("SELECT DeviceID FROM Win32_LogicalDisk");
                 ManagementObjectCollection disks = searcher.Get();
-                System.Collections.Generic.List<string> exsitedLetters = new System.Collections.Generic.List<string>();
+                System.Collections.Generic.List<string> existingLetters = new System.Collections.Generic.List<string>();
                 foreach (ManagementObject disk in disks)
                 {
-                    exsitedLetters.Add(disk["DeviceID"].ToString().Substring(0, 1));
+                    existingLetters.Add(disk["DeviceID"].ToString().Substring(0, 1));
                     utilities.Utils.Log.Info("Find Letter: " + disk["DeviceID"].ToString());
                 }
                 // Scans C through Y. The bound is exclusive, so Z is never offered, and A and B
                 // are never considered.
                 for (int ch = (int)'C'; ch < (int)'Z'; ch++)
                 {
-                    if (!exsitedLetters.Contains(((char)ch).ToString()))
+                    if (!existingLetters.Contains(((char)ch).ToString()))
                     {
                         return ((char)ch).ToString();
                     }
