@@ -589,7 +589,7 @@ namespace FIRCoreWrapper
                     var index = GetImageCount(rPar.csImageFile);
                     if (index == 0)
                     {
-                        Utils.Log.Error($"PreRestore: Validation of the install image failed!");
+                        Utils.Log.Error("PreRestore: Validation of the install image failed!");
                         errorMsgTag = MessageTag.PreImageRestoreFailed;
                         return false;
                     }
@@ -1055,7 +1055,7 @@ namespace FIRCoreWrapper
                 if (iFormatSuccess != 0)
                 {
                     Utils.Log.Info("RestoreImage: Start setting the volume serial number to the old number.");
-                    var serno = dwGetVolumeSerialNumber(rPar.csOsPartition);
+                    dwGetVolumeSerialNumber(rPar.csOsPartition);
                     Utils.Log.Info("RestoreImage: End setting the volume serial number to the old number.");
                 }
                 subCallback(100);
@@ -1065,9 +1065,7 @@ namespace FIRCoreWrapper
                 //Set the paging file
                 //-------------------------------
                 int iTotalRAM = GetTotalRAM();
-                string info1;
-                info1 = "Total system RAM is: " + iTotalRAM + " GB.";
-                Utils.Log.Info("RestoreImage: " + info1);
+                Utils.Log.Info("RestoreImage: Total system RAM is: " + iTotalRAM + " GB.");
                 // The RAM check only changes the log message. The 512 MB page file is requested
                 // whatever the amount of RAM.
                 if (iTotalRAM <= 2)
@@ -1076,8 +1074,7 @@ namespace FIRCoreWrapper
                 }
                 var csImageXArgs = "CreatePageFile /path=" + rPar.csOsPartition + "PageFile.sys /Size=512";
                 int iPageFileSuccess = Utilities.Instance.RunCommand(Path.Combine(Environment.SystemDirectory, "wpeutil.exe"), csImageXArgs);
-                var info2 = "INFO: Return from PageFile command: " + iPageFileSuccess + ".";
-                Utils.Log.Info("RestoreImage: " + info2);
+                Utils.Log.Info("RestoreImage: INFO: Return from PageFile command: " + iPageFileSuccess + ".");
                 if (iPageFileSuccess == 0)
                 {
                     Utils.Log.Info("RestoreImage: Created a pagefile.sys file on the OS partition.");
@@ -1355,7 +1352,6 @@ namespace FIRCoreWrapper
                 var csRegImage = rPar.csImageDir + @"\oem.reg";
                 var csFIRestoreImage = rPar.csImageDir + @"\FIRestore.ini";
                 var csFixFile = "";
-                var csPartitionNums = Utilities.Instance.GetPartitionNums(rPar.iSysDisk);
                 if (Utilities.Instance.IsFileExist(csDKExcImage))
                 {
                     csFixFile = rPar.csOsPartition + @"Recovery\OEM\DK-EXC.exe";
@@ -1370,32 +1366,27 @@ namespace FIRCoreWrapper
                 }
                 string csDestination = rPar.csOsPartition + @"Recovery\OEM";
                 // vCopyFilesSmall gets a fixed five-slot array. A slot stays null when its source
-                // file is absent. csFixFile is overwritten each time and is not passed on.
+                // file is absent.
                 int iNum = 5;
-                var csSource = new string[5];
+                var csSource = new string[iNum];
                 if (Utilities.Instance.IsFileExist(csBootMenuXMLImage))
                 {
-                    csFixFile = rPar.csOsPartition + @"Recovery\OEM\bootmenu.xml";
                     csSource[0] = csBootMenuXMLImage;
                 }
                 if (Utilities.Instance.IsFileExist(csDiskPartDataImage))
                 {
-                    csFixFile = rPar.csOsPartition + @"Recovery\OEM\diskpart.txt";
                     csSource[1] = csDiskPartDataImage;
                 }
                 if (Utilities.Instance.IsFileExist(csFIRestoreImage))
                 {
-                    csFixFile = rPar.csOsPartition + @"Recovery\OEM\FIRestore.ini";
                     csSource[2] = csFIRestoreImage;
                 }
                 if (Utilities.Instance.IsFileExist(csXMLImage))
                 {
-                    csFixFile = rPar.csOsPartition + @"Recovery\OEM\resetconfig.xml";
                     csSource[3] = csXMLImage;
                 }
                 if (Utilities.Instance.IsFileExist(csRegImage))
                 {
-                    csFixFile = rPar.csOsPartition + @"Recovery\OEM\oem.reg";
                     csSource[4] = csRegImage;
                 }
                 Utilities.Instance.vCopyFilesSmall(csSource, csDestination, iNum);
@@ -1451,7 +1442,6 @@ namespace FIRCoreWrapper
                 //Finished the restore
                 //----------------------------
                 Utils.Log.Info("RestoreImage: Install image successfully applied to the operating system partition.");
-                csFixFile = rPar.csImageDir + @"\DFIR.log";
                 subCallback(100);
             }
             #endregion
@@ -1466,7 +1456,7 @@ namespace FIRCoreWrapper
 
         /// <summary>
         /// Chooses a drive letter not in use. A non-empty argument is kept when free; otherwise
-        /// letters after it are tried up to 'Z' (90). It throws when none is free.
+        /// letters after it are tried up to 'Z'. It throws when none is free.
         /// </summary>
         private void AssignNewLetter(ref string argNewLetter)
         {
@@ -1487,8 +1477,7 @@ namespace FIRCoreWrapper
             if (letterlist.Contains(argNewLetter[0]))
             {
                 //we need to get a available letter
-                int tempnumber = argNewLetter[0] + 1;
-                for(int i=tempnumber; i <= 90; i++)
+                for (int i = argNewLetter[0] + 1; i <= 'Z'; i++)
                 {
                     char letter = (char)i;
                     if (!letterlist.Contains(letter))

@@ -210,7 +210,7 @@ namespace FIRCoreWrapper
                 }
                 // Scans C through Y. The bound is exclusive, so Z is never offered, and A and B
                 // are never considered.
-                for (int ch = (int)'C'; ch < (int)'Z'; ch++)
+                for (int ch = 'C'; ch < 'Z'; ch++)
                 {
                     if (!existingLetters.Contains(((char)ch).ToString()))
                     {
